@@ -1,0 +1,5 @@
+	internal enum AllocMethod
+	{
+		HGlobal,
+		CoTaskMem
+	}

@@ -1,0 +1,5 @@
+	internal enum RevocationCheckFlags
+	{
+		None,
+		WholeChain
+	}

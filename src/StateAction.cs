@@ -1,0 +1,8 @@
+	internal enum StateAction
+	{
+		Ignore,
+		Verify,
+		Close,
+		AutoCache,
+		AutoCacheFlush
+	}

@@ -1,0 +1,5 @@
+	internal enum UIContext
+	{
+		Execute,
+		Install
+	}

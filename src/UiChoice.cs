@@ -1,0 +1,7 @@
+	internal enum UiChoice
+	{
+		All	= 1,
+		NoUI,
+		NoBad,
+		NoGood
+	}

@@ -1,0 +1,8 @@
+	internal enum UnionChoice
+	{
+		File = 1,
+		Catalog,
+		Blob,
+		Signer,
+		Cert
+	}
