@@ -74,6 +74,39 @@ using System.Runtime.InteropServices;
 		}
 	}
 
+	[StructLayout(LayoutKind.Sequential)]
+	internal struct WINTRUST_DATA
+	{
+		public uint cbStruct;
+		public IntPtr pPolicyCallbackData;
+		public IntPtr pSIPClientData;
+		public UiChoice dwUIChoice;
+		public RevocationCheckFlags fdwRevocationChecks;
+		public UnionChoice dwUnionChoice;
+		public IntPtr pFile;
+		public StateAction dwStateAction;
+		public IntPtr hWVTStateData;
+		public IntPtr pwszURLReference;
+		public TrustProviderFlags dwProvFlags;
+		public UIContext dwUIContext;
+		public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo)
+		{
+			cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+			pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+			Marshal.StructureToPtr(fileInfo, pFile, false);
+			dwUnionChoice = UnionChoice.File;
+			pPolicyCallbackData = IntPtr.Zero;
+			pSIPClientData = IntPtr.Zero;
+			dwUIChoice = UiChoice.NoUI;
+			fdwRevocationChecks = RevocationCheckFlags.None;
+			dwStateAction = StateAction.Ignore;
+			hWVTStateData = IntPtr.Zero;
+			pwszURLReference = IntPtr.Zero;
+			dwProvFlags = 0;
+			dwUIContext = UIContext.Execute;
+		}
+	}
+
 	internal sealed class UnmanagedPointer : IDisposable
 	{
 		private IntPtr m_ptr;
