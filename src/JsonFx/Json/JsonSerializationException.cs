@@ -88,18 +88,18 @@ namespace JsonFx.Json
 
 			bool seenCR = false;
 			// The offset is clamped to the source length, and a negative Index leaves line and col
-			// at 1. Only '\n' counts as a line break.
+			// at 1. Only '\n' counts as a line break; the character after it is column 1.
 			for (int i=System.Math.Min(this.index, source.Length); i>0; i--)
 			{
-				if (!seenCR)
-				{
-					col++;
-				}
-
 				if (source[i-1] == '\n')
 				{
 					line++;
 					seenCR = true;
+				}
+
+				if (!seenCR)
+				{
+					col++;
 				}
 			}
 		}
