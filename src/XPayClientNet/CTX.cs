@@ -209,20 +209,23 @@ namespace XPayClientNet
 		}
 		
 		/// <summary>
-		/// Accepts the server certificate only when the platform reports no policy errors of any
-		/// kind.
+		/// Accepts the server certificate when the platform reports no policy errors, but for a
+		/// chain error when verify_cert is 0 and a name mismatch when verify_host is 0.
 		/// </summary>
 		private static bool ValidateRemoteCertificate(object sender, 
                                           System.Security.Cryptography.X509Certificates.X509Certificate certificate, 
                                           System.Security.Cryptography.X509Certificates.X509Chain chain, 
                                           SslPolicyErrors policyErrors)
 		{
+			if (verify_cert == 0) policyErrors &= ~SslPolicyErrors.RemoteCertificateChainErrors;
+			if (verify_host == 0) policyErrors &= ~SslPolicyErrors.RemoteCertificateNameMismatch;
 			return (policyErrors == SslPolicyErrors.None);
 		}
 
 		/// <summary>
-		/// Returns true only after a response body was read. Non-success HTTP statuses arrive as a
-		/// WebException with ProtocolError. On failure, m_szResCode and m_szErrorMsg are set.
+		/// Returns true only after a response body was read. A non-success HTTP status arrives as a
+		/// WebException with ProtocolError whose response is read as any other, so TX judges the
+		/// status. On failure, m_szResCode and m_szErrorMsg are set.
 		/// </summary>
 		public Boolean RequestHTTP(string url)
 		{
@@ -283,7 +286,15 @@ namespace XPayClientNet
 					stPost.Dispose();
 				}
 
-				HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+				HttpWebResponse webResponse;
+				try
+				{
+					webResponse = (HttpWebResponse)webRequest.GetResponse();
+				}
+				catch (WebException e) when (e.Response != null)
+				{
+					webResponse = (HttpWebResponse)e.Response;
+				}
 				using (webResponse) 
 				{
 					Stream res_stream = webResponse.GetResponseStream();

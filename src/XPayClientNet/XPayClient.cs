@@ -225,7 +225,7 @@ namespace XPayClientNet
 				Log.Log(m_tx.m_TX_ID, "TX failed: res code = " + m_tx.m_nStatusCode + "; msg = " + m_szResMsg, CLog.LogLevel.DEBUG);
 
 				bHttpErr = true;
-				szErrCode = "HTTP response %d" + m_tx.m_nStatusCode; 
+				szErrCode = "HTTP response " + m_tx.m_nStatusCode; 
 				szErrMsg = m_tx.m_szHttpResponse;
 				
 				if (autoRollback && m_tx.m_nStatusCode >= 500) 
