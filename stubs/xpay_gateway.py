@@ -32,26 +32,25 @@ def read_keys(path):
     return keys
 
 
+def run(*args):
+    subprocess.run(args, check=True, stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
+
+
 def make_certs(folder):
-    ca, cert, key = (os.path.join(folder, n) for n in ("ca.pem", "server.pem", "server.key"))
-    if os.path.exists(cert):
-        return cert, key
-    os.makedirs(folder, exist_ok=True)
-    ext = os.path.join(folder, "server.ext")
-    with open(ext, "w") as f:
-        f.write("subjectAltName=DNS:localhost\nbasicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n")
-
-    def run(*args):
-        subprocess.run(args, check=True, stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
-
-    run("openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", "/CN=XPay stand-in CA",
-        "-keyout", os.path.join(folder, "ca.key"), "-out", ca)
-    run("openssl", "req", "-newkey", "rsa:2048", "-nodes", "-subj", "/CN=localhost",
-        "-keyout", key, "-out", os.path.join(folder, "server.csr"))
-    run("openssl", "x509", "-req", "-days", "30", "-in", os.path.join(folder, "server.csr"), "-CA", ca,
-        "-CAkey", os.path.join(folder, "ca.key"), "-CAcreateserial", "-extfile", ext, "-out", cert + ".new")
+    # Mono's user store is synced to this one CA at each start. Each new CA gets a name of its own,
+    # since the store files a CA under its name.
+    ca, cert, key, csr, ext = (os.path.join(folder, n) for n in ("ca.pem", "server.pem", "server.key", "server.csr", "server.ext"))
+    if not os.path.exists(cert):
+        os.makedirs(folder, exist_ok=True)
+        with open(ext, "w") as f:
+            f.write("subjectAltName=DNS:localhost\nbasicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n")
+        run("openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30",
+            "-subj", "/CN=XPay stand-in CA " + os.urandom(4).hex(), "-keyout", os.path.join(folder, "ca.key"), "-out", ca)
+        run("openssl", "req", "-newkey", "rsa:2048", "-nodes", "-subj", "/CN=localhost", "-keyout", key, "-out", csr)
+        run("openssl", "x509", "-req", "-days", "30", "-in", csr, "-CA", ca, "-CAkey", os.path.join(folder, "ca.key"),
+            "-CAcreateserial", "-extfile", ext, "-out", cert + ".new")
+        os.replace(cert + ".new", cert)
     run("cert-sync", "--user", ca)
-    os.replace(cert + ".new", cert)
     return cert, key
 
 
