@@ -81,9 +81,14 @@ public class ClientTests
 		client = new XPayClient();
 		client.Init(TestHome.Make(), "test");
 		client.Init_TX("nobody");
-		client.Log.Log("", "an error", CLog.LogLevel.ERROR);
+		client.Log.Log("", "오류", CLog.LogLevel.ERROR);
 		string log = TestHome.TodaysLog(client);
-		Assert.Contains("[ERROR] [] an error", log);
+		Assert.Contains("[ERROR] [] 오류", log);
 		Assert.DoesNotContain("nobody", log);
+
+		client = new XPayClient();
+		client.Init(TestHome.Make("output_UTF8=1"), "test");
+		client.Log.Log("", "오류", CLog.LogLevel.FATAL);
+		Assert.Contains("[FATAL] [] 오류", TestHome.TodaysLog(client, "utf-8"));
 	}
 }

@@ -41,9 +41,9 @@ static class TestHome
 		return client;
 	}
 
-	public static string TodaysLog(XPayClient client)
+	public static string TodaysLog(XPayClient client, string encoding = "euc-kr")
 	{
 		string path = Path.Combine(client.Config.value("log_dir"), DateTime.Now.ToString("yyyyMMdd") + ".log");
-		return File.Exists(path) ? File.ReadAllText(path, Encoding.GetEncoding("euc-kr")) : "";
+		return File.Exists(path) ? File.ReadAllText(path, Encoding.GetEncoding(encoding)) : "";
 	}
 }
