@@ -19,7 +19,6 @@ public class GatewayCollection : ICollectionFixture<StandIn>
 public class StandIn : IDisposable
 {
 	public static int Port;
-	public static string Files;
 
 	private static List<string> s_lines = new List<string>();
 	private Process m_process;
@@ -27,8 +26,8 @@ public class StandIn : IDisposable
 	public StandIn()
 	{
 		Port = FreePort();
-		Files = TestHome.Make();
-		File.WriteAllText(Path.Combine(Files, "served.conf"), "patched=1\n");
+		string files = TestHome.Make();
+		File.WriteAllText(Path.Combine(files, "served.conf"), "patched=1\n");
 
 		string root = AppDomain.CurrentDomain.BaseDirectory;
 		while (!File.Exists(Path.Combine(root, "stubs", "xpay_gateway.py")))
@@ -36,7 +35,7 @@ public class StandIn : IDisposable
 			root = Path.GetDirectoryName(root.TrimEnd('/'));
 		}
 		ProcessStartInfo info = new ProcessStartInfo("python3", String.Format("\"{0}\" --port {1} --conf \"{2}\" --files \"{3}\"",
-			Path.Combine(root, "stubs", "xpay_gateway.py"), Port, Path.Combine(Files, "conf", "mall.conf"), Files));
+			Path.Combine(root, "stubs", "xpay_gateway.py"), Port, Path.Combine(files, "conf", "mall.conf"), files));
 		info.UseShellExecute = false;
 		info.RedirectStandardOutput = true;
 		info.RedirectStandardError = true;
