@@ -484,11 +484,15 @@ namespace XPayClientNet
 		/// <summary>
 		/// Builds a table with one row per object and columns taken from the first object's keys.
 		/// Keys that appear only in later objects are dropped, and a missing key leaves a null
-		/// cell. Needs at least one element because obj[0] is read.
+		/// cell. An empty array leaves the table empty.
 		/// </summary>
 		public void JsonArray(object[] obj)
 		{
 			m_nResArrayCount = obj.Length;
+			if (m_nResArrayCount == 0)
+			{
+				return;
+			}
 			IDictionary<string, object> member = (IDictionary<string, object>)obj[0];
 			m_nResEntryCount = member.Count;
 

@@ -31,6 +31,11 @@ public class JsonTests
 		Assert.Equal("t2", tx.Response("LGD_TID", 1));
 		Assert.Null(tx.Response("LGD_AMOUNT", 1));
 		Assert.Equal("", tx.Response("LGD_EXTRA", 1));
+
+		tx = new CTX(client);
+		tx.JsonArray(new object[0]);
+		Assert.Equal(0, tx.m_nResArrayCount);
+		Assert.Equal(0, tx.m_nResEntryCount);
 	}
 
 	[Fact]
