@@ -224,6 +224,7 @@ namespace XPayClientNet
 
 				Log.Log(m_tx.m_TX_ID, "TX failed: res code = " + m_tx.m_nStatusCode + "; msg = " + m_szResMsg, CLog.LogLevel.DEBUG);
 
+				bRet = false;
 				bHttpErr = true;
 				szErrCode = "HTTP response " + m_tx.m_nStatusCode; 
 				szErrMsg = m_tx.m_szHttpResponse;
@@ -236,6 +237,7 @@ namespace XPayClientNet
 			}
 			else if (m_tx.m_bJason == false)
 			{
+				bRet = false;
 				if (autoRollback)
 				{
 					bErr = true;

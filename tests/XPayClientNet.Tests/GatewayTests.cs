@@ -66,7 +66,7 @@ public class GatewayTests
 		XPayClient client = TestHome.Client();
 		client.Set("LGD_TXNAME", "Patch");
 		client.Set("LGD_FILE", "served.conf");
-		client.TX();
+		Assert.False(client.TX());
 
 		Assert.NotNull(StandIn.Line("\"LGD_TXNAME\": \"Rollback\"", "JSON decode fail"));
 	}
@@ -78,7 +78,7 @@ public class GatewayTests
 		client.Set("LGD_TXNAME", "Patch");
 		client.Set("LGD_FILE", "missing.conf");
 
-		Assert.True(client.TX());
+		Assert.False(client.TX());
 		Assert.Equal("30404", client.m_szResCode);
 		Assert.NotNull(StandIn.Line("/aux ", "\"LGD_TXNAME\": \"Report\"", "\"LGD_STATUS\": \"HTTP response 404\""));
 
