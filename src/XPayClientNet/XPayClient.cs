@@ -354,7 +354,7 @@ namespace XPayClientNet
 				m_tx.Set("LGD_RB_TXID", TXID);  
 				m_tx.Set("LGD_RB_REASON", reason);
 
-				if (m_tx.TX(URL()))
+				if (m_tx.TX(URL()) && m_tx.m_nStatusCode >= 200 && m_tx.m_nStatusCode < 300)
 				{
 					return true;
 				} 
@@ -388,7 +388,7 @@ namespace XPayClientNet
 				Patchtx.Set("LGD_TXNAME", "Patch");  
 				Patchtx.Set("LGD_FILE", filename);  
 
-				if(Patchtx.TX(Config.value("aux_url")) && Patchtx.m_szContentType == "text/plain")
+				if(Patchtx.TX(Config.value("aux_url")) && Patchtx.m_nStatusCode >= 200 && Patchtx.m_nStatusCode < 300 && Patchtx.m_szContentType == "text/plain")
 				{
 					String szConfDir = Path.GetFullPath(m_home_dir + "\\conf\\");
 					String szFilePath = Path.GetFullPath(m_home_dir + "\\conf\\" + filename);
@@ -401,7 +401,7 @@ namespace XPayClientNet
 					return true;
 				}
 
-				return true;
+				return false;
 			}
 			catch (Exception e)
 			{
