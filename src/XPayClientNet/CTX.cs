@@ -224,7 +224,7 @@ namespace XPayClientNet
 
 		/// <summary>
 		/// Returns true only after a response body was read. A non-success HTTP status arrives as a
-		/// WebException with ProtocolError whose response is read as any other, so TX judges the
+		/// WebException with ProtocolError whose response is read as any other, so its callers judge the
 		/// status. On failure, m_szResCode and m_szErrorMsg are set.
 		/// </summary>
 		public Boolean RequestHTTP(string url)
