@@ -82,7 +82,7 @@ namespace XPayClientNet
             catch (System.Exception)
             {
                 // If ralvibex.conf cannot be read, nothing is loaded and mall.conf is never read.
-                return 10003;
+                return XPayClientDefine.LGD_ERR_NO_LGDACOM_CONFIG;
             }
 
 			string L;
@@ -102,7 +102,7 @@ namespace XPayClientNet
             catch (System.Exception)
             {
                 // On this failure the ralvibex.conf entries stay loaded.
-                return 10002;
+                return XPayClientDefine.LGD_ERR_NO_MALL_CONFIG;
             }
 
             for (int i = 0; i < file.Length; i++)

@@ -338,43 +338,43 @@ namespace XPayClientNet
 				{
 					case WebExceptionStatus.NameResolutionFailure:
 					{
-						m_szResCode = "20002";
+						m_szResCode = XPayClientDefine.LGD_ERR_RESOLVE_HOST.ToString();
 						m_szErrorMsg = "Resolve host error (NameResolutionFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ConnectFailure:
 					{
-						m_szResCode = "20004";
+						m_szResCode = XPayClientDefine.LGD_ERR_CONNECT.ToString();
 						m_szErrorMsg = "Could not connect error (ConnectFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ReceiveFailure:
 					{
-						m_szResCode = "20008";
+						m_szResCode = XPayClientDefine.LGD_ERR_RECV.ToString();
 						m_szErrorMsg = "Recv error (ReceiveFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.SendFailure:
 					{
-						m_szResCode = "20007";
+						m_szResCode = XPayClientDefine.LGD_ERR_SEND.ToString();
 						m_szErrorMsg = "Send error (SendFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.TrustFailure:
 					{
-						m_szResCode = "20101";
+						m_szResCode = XPayClientDefine.LGD_ERR_SSL.ToString();
 						m_szErrorMsg = "SSL error (TrustFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.SecureChannelFailure:
 					{
-						m_szResCode = "20101";
+						m_szResCode = XPayClientDefine.LGD_ERR_SSL.ToString();
 						m_szErrorMsg = "SSL error (SecureChannelFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.Timeout:
 					{
-						m_szResCode = "20009";
+						m_szResCode = XPayClientDefine.LGD_ERR_TIMEDOUT.ToString();
 						// Only this case sets m_bTimeout, which lets callers tell a timeout apart
 						// from other failures.
 						m_bTimeout = true;
@@ -383,79 +383,79 @@ namespace XPayClientNet
 					}break;
 					case WebExceptionStatus.ProxyNameResolutionFailure:
 					{
-						m_szResCode = "20003";
+						m_szResCode = XPayClientDefine.LGD_ERR_RESOLVE_PROXY.ToString();
 						m_szErrorMsg = "Resolve proxy error (ProxyNameResolutionFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ServerProtocolViolation:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (ServerProtocolViolation) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.PipelineFailure:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (PipelineFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.RequestCanceled:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (RequestCanceled) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ProtocolError:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (ProtocolError) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ConnectionClosed:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (ConnectionClosed) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.KeepAliveFailure:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (KeepAliveFailure) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.Pending:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (Pending) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.UnknownError:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (UnknownError) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.MessageLengthLimitExceeded:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (MessageLengthLimitExceeded) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.CacheEntryNotFound:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (CacheEntryNotFound) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.RequestProhibitedByCachePolicy:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (RequestProhibitedByCachePolicy) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.RequestProhibitedByProxy:
 					{
-						m_szResCode = "20201";
+						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 						m_szErrorMsg = "HTTP error (RequestProhibitedByProxy) : " + e.Message.ToString();
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
@@ -471,7 +471,7 @@ namespace XPayClientNet
 			}
 			catch (Exception e)
 			{
-				m_szResCode = "20201";
+				m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
 				m_szErrorMsg = "HTTP error : [" + e.Message.ToString();
 				m_szErrorMsg += "][" + e.ToString() + "]";
 				XPayClient.Log.Log(m_TX_ID, "Exception e=>" + m_szErrorMsg , CLog.LogLevel.DEBUG);
@@ -558,7 +558,7 @@ namespace XPayClientNet
 				// A failed decode sets 40001 but the method still returns true.
 				if (jobj == null)
 				{
-					m_szResCode = "40001";
+					m_szResCode = XPayClientDefine.LGD_ERR_JSON_DECODE.ToString();
 					m_szErrorMsg = "JSON Decode Failed";
 					m_bJason = false;
 				}
