@@ -76,7 +76,7 @@ namespace XPayClientNet
 
 			if (XPayClient.Config.value(MID) == "")
 			{
-				XPayClient.Log.Log("","Key for MID ["+MID.ToString()+"] does not exist in mall.conf", CLog.LogLevel.DEBUG);
+				XPayClient.Log.Log("","Key for MID ["+MID+"] does not exist in mall.conf", CLog.LogLevel.DEBUG);
 				return false;
 			}
 
@@ -252,7 +252,7 @@ namespace XPayClientNet
 				webRequest.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
 				webRequest.ContentLength = postData.Length;
 
-				if (defaultSecurityProtocols > (int)0)
+				if (defaultSecurityProtocols > 0)
 				{
 					webRequest.UserAgent = XPayClientDefine.AGENT_NAME
 							+ " SecureProtocols("+ defaultSecurityProtocols  + ")";
@@ -270,7 +270,7 @@ namespace XPayClientNet
 
 				// SecurityProtocol is process-wide and affects every later connection, not only
 				// this request. The config integer is cast directly to SecurityProtocolType flags.
-				if (defaultSecurityProtocols > (int)0) 
+				if (defaultSecurityProtocols > 0) 
 				{
 					ServicePointManager.SecurityProtocol = (SecurityProtocolType) defaultSecurityProtocols;
 					XPayClient.Log.Log(m_TX_ID, "RequestHTTP() DefaultProtocol = " + defaultSecurityProtocols, CLog.LogLevel.DEBUG);
@@ -339,37 +339,37 @@ namespace XPayClientNet
 					case WebExceptionStatus.NameResolutionFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_RESOLVE_HOST.ToString();
-						m_szErrorMsg = "Resolve host error (NameResolutionFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "Resolve host error (NameResolutionFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ConnectFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_CONNECT.ToString();
-						m_szErrorMsg = "Could not connect error (ConnectFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "Could not connect error (ConnectFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ReceiveFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_RECV.ToString();
-						m_szErrorMsg = "Recv error (ReceiveFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "Recv error (ReceiveFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.SendFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_SEND.ToString();
-						m_szErrorMsg = "Send error (SendFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "Send error (SendFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.TrustFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_SSL.ToString();
-						m_szErrorMsg = "SSL error (TrustFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "SSL error (TrustFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.SecureChannelFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_SSL.ToString();
-						m_szErrorMsg = "SSL error (SecureChannelFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "SSL error (SecureChannelFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.Timeout:
@@ -378,90 +378,90 @@ namespace XPayClientNet
 						// Only this case sets m_bTimeout, which lets callers tell a timeout apart
 						// from other failures.
 						m_bTimeout = true;
-						m_szErrorMsg = "Timeout error (Timeout) : " + e.Message.ToString();
+						m_szErrorMsg = "Timeout error (Timeout) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ProxyNameResolutionFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_RESOLVE_PROXY.ToString();
-						m_szErrorMsg = "Resolve proxy error (ProxyNameResolutionFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "Resolve proxy error (ProxyNameResolutionFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ServerProtocolViolation:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (ServerProtocolViolation) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (ServerProtocolViolation) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.PipelineFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (PipelineFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (PipelineFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.RequestCanceled:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (RequestCanceled) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (RequestCanceled) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ProtocolError:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (ProtocolError) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (ProtocolError) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.ConnectionClosed:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (ConnectionClosed) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (ConnectionClosed) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.KeepAliveFailure:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (KeepAliveFailure) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (KeepAliveFailure) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.Pending:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (Pending) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (Pending) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.UnknownError:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (UnknownError) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (UnknownError) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.MessageLengthLimitExceeded:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (MessageLengthLimitExceeded) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (MessageLengthLimitExceeded) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.CacheEntryNotFound:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (CacheEntryNotFound) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (CacheEntryNotFound) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.RequestProhibitedByCachePolicy:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (RequestProhibitedByCachePolicy) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (RequestProhibitedByCachePolicy) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					case WebExceptionStatus.RequestProhibitedByProxy:
 					{
 						m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-						m_szErrorMsg = "HTTP error (RequestProhibitedByProxy) : " + e.Message.ToString();
+						m_szErrorMsg = "HTTP error (RequestProhibitedByProxy) : " + e.Message;
 						XPayClient.Log.Log(m_TX_ID, m_szErrorMsg, CLog.LogLevel.DEBUG);
 					}break;
 					default:
 					{
-						XPayClient.Log.Log(m_TX_ID, "System.Net.WebException e(default) = " + e.Message.ToString(), CLog.LogLevel.DEBUG);
+						XPayClient.Log.Log(m_TX_ID, "System.Net.WebException e(default) = " + e.Message, CLog.LogLevel.DEBUG);
 					}break;
 				}
 				m_szErrorMsg += " : " + e.ToString();
@@ -472,7 +472,7 @@ namespace XPayClientNet
 			catch (Exception e)
 			{
 				m_szResCode = XPayClientDefine.LGD_ERR_HTTP.ToString();
-				m_szErrorMsg = "HTTP error : [" + e.Message.ToString();
+				m_szErrorMsg = "HTTP error : [" + e.Message;
 				m_szErrorMsg += "][" + e.ToString() + "]";
 				XPayClient.Log.Log(m_TX_ID, "Exception e=>" + m_szErrorMsg , CLog.LogLevel.DEBUG);
 				postData = null;
@@ -521,9 +521,9 @@ namespace XPayClientNet
 						else
 						{
 							m_szResVals[j, k] = vl.ToString();
-							if(XPayClient.IsAcceptLog(m_szResNames[k].ToString(), CLog.LogLevel.DEBUG))
+							if(XPayClient.IsAcceptLog(m_szResNames[k], CLog.LogLevel.DEBUG))
 							{
-								XPayClient.Log.Log(m_TX_ID, m_szResNames[k].ToString() + " = " + vl.ToString(), CLog.LogLevel.DEBUG);
+								XPayClient.Log.Log(m_TX_ID, m_szResNames[k] + " = " + vl.ToString(), CLog.LogLevel.DEBUG);
 							}
 
 						}
