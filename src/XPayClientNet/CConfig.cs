@@ -85,12 +85,9 @@ namespace XPayClientNet
                 return XPayClientDefine.LGD_ERR_NO_LGDACOM_CONFIG;
             }
 
-			string L;
-
             for (int i = 0; i < file.Length; i++)
             {
-                L = file[i];
-                parse_config(L);
+                parse_config(file[i]);
             }
 
             try
@@ -107,8 +104,7 @@ namespace XPayClientNet
 
             for (int i = 0; i < file.Length; i++)
             {
-                L = file[i];
-                parse_config(L);
+                parse_config(file[i]);
             }
 
             return 0;

@@ -134,7 +134,6 @@ namespace XPayClientNet
 		/// </summary>
 		public  String GenTX_ID(String MID )
 		{
-			String retStr;
 			String dp = MID+"-"+ XPayClient.Config.value("server_id")+ DateTime.Now.ToString("yyyyMMddHHmmss");
 			String guId = Guid.NewGuid().ToString();
 			
@@ -144,9 +143,7 @@ namespace XPayClientNet
 			HashAlgorithm sh = new SHA1Managed();
 			byte[] sha = sh.ComputeHash(inp);
 
-			retStr =  dp + hex_encode(sha);
-			
-			return retStr;
+			return dp + hex_encode(sha);
 		}
 		
 		/// <summary>
@@ -203,9 +200,7 @@ namespace XPayClientNet
 			}
 
 			// UTF-8 matches the charset declared in the Content-Type header.
-			byte[] postbytes = Encoding.UTF8.GetBytes(sb.ToString());
-
-			return postbytes;
+			return Encoding.UTF8.GetBytes(sb.ToString());
 		}
 		
 		/// <summary>
@@ -638,14 +633,12 @@ namespace XPayClientNet
 		private string ByteToString(byte[] strByte) 
 		{ 
 			// Uses the system's default code page, while StringToByte uses UTF-8.
-			string str = Encoding.Default.GetString(strByte); 
-			return str; 
+			return Encoding.Default.GetString(strByte); 
 		} 	
 		
 		private byte[] StringToByte(string str) 
 		{ 
-			byte[] ByteArray = Encoding.UTF8.GetBytes(str); 
-			return ByteArray; 
+			return Encoding.UTF8.GetBytes(str); 
 		} 
 	}
 }

@@ -260,13 +260,12 @@ namespace XPayClientNet
 			{
 				if (bErr) 
 				{
-					string TXID = m_tx.m_TX_ID;
 					CTX Rollbacktx = new CTX(this);
 
 					Rollbacktx.Init(m_MID, proxy);
 
 					Rollbacktx.Set("LGD_TXNAME", "Rollback");  
-					Rollbacktx.Set("LGD_RB_TXID", TXID);  
+					Rollbacktx.Set("LGD_RB_TXID", m_tx.m_TX_ID);  
 					Rollbacktx.Set("LGD_RB_REASON", sErr);
 
 					Rollbacktx.TX(url);
@@ -477,17 +476,12 @@ namespace XPayClientNet
 
 		public string GetHashData(string MID, string OID, string Amount, string TimeStamp)
 		{
-			string _MID = MID;
-			string _OID = OID;
-			string _Amount = Amount;
-			string _TimeStamp = TimeStamp;
-
 			string _MertKey = "";
 			string _Data = "";
 	
-			_MertKey = Config.value(_MID);
+			_MertKey = Config.value(MID);
 
-			_Data = _MID + _OID + _Amount + _TimeStamp + _MertKey;
+			_Data = MID + OID + Amount + TimeStamp + _MertKey;
 
 			StringBuilder returnString = new StringBuilder();
 			Byte[] baSource = Encoding.ASCII.GetBytes(_Data);
@@ -501,26 +495,20 @@ namespace XPayClientNet
 
 		public string GetHashDataOpenpay(string VenderNo, string MID, string OpenpayMerUID, string OpenpayToken, string TimeStamp)
 		{
-			string _VenderNo = VenderNo;
-			string _MID = MID;
-			string _OpenpayMerUID = OpenpayMerUID;
-			string _OpenpayToken = OpenpayToken;
-			string _TimeStamp = TimeStamp;
-
 			string _MertKey = "";
 
-			_MertKey = Config.value(_MID);
+			_MertKey = Config.value(MID);
 
 			string data = "";
 
-			data = _MID + _VenderNo + _OpenpayMerUID;
+			data = MID + VenderNo + OpenpayMerUID;
 
-			if (_OpenpayToken != "")
+			if (OpenpayToken != "")
 			{
-				data = data + _OpenpayToken;
+				data = data + OpenpayToken;
 			}
 
-			data = data + _TimeStamp + _MertKey;
+			data = data + TimeStamp + _MertKey;
 
 			SHA512 sha512Hash = new SHA512Managed();
 
@@ -540,18 +528,12 @@ namespace XPayClientNet
 
 		public string GetHashDataCas(string MID, string OID, string Amount, string RespCode, string TimeStamp)
 		{
-			string _MID = MID;
-			string _OID = OID;
-			string _Amount = Amount;
-			string _RespCode = RespCode;
-			string _TimeStamp = TimeStamp;
-
 			string _MertKey = "";
 			string _Data = "";
 	
-			_MertKey = Config.value(_MID);
+			_MertKey = Config.value(MID);
 
-			_Data = _MID + _OID + _Amount + _RespCode + _TimeStamp + _MertKey;
+			_Data = MID + OID + Amount + RespCode + TimeStamp + _MertKey;
 
 			StringBuilder returnString = new StringBuilder();
 			Byte[] baSource = Encoding.ASCII.GetBytes(_Data);
