@@ -33,7 +33,7 @@ namespace XPayClientNet
 		public string[] m_szResNames;
 		public string[,] m_szResVals;
 		public Boolean m_bTimeout;
-		public Boolean m_bJason;
+		public Boolean m_bJson;
 
 		public string m_szHttpResponse;
 	    public string m_szContentType;
@@ -539,11 +539,11 @@ namespace XPayClientNet
 				return false;
 			}
 
-			// Any other type leaves the raw body in m_szHttpResponse with m_bJason false and still
+			// Any other type leaves the raw body in m_szHttpResponse with m_bJson false and still
 			// returns true.
 			if (m_szContentType != "application/json") 
 			{
-				m_bJason = false;
+				m_bJson = false;
 			}
 			else
 			{
@@ -555,13 +555,13 @@ namespace XPayClientNet
 				{
 					m_szResCode = XPayClientDefine.LGD_ERR_JSON_DECODE.ToString();
 					m_szErrorMsg = "JSON Decode Failed";
-					m_bJason = false;
+					m_bJson = false;
 				}
 				else
 				{
-					m_bJason = true;
+					m_bJson = true;
 					// Only a top-level JSON object is read for codes. An array or scalar leaves
-					// m_bJason true with no codes.
+					// m_bJson true with no codes.
 					if (jobj is IDictionary)
 					{
 						object value;

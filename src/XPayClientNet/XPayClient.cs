@@ -235,7 +235,7 @@ namespace XPayClientNet
 					sErr = "HTTP " + m_tx.m_nStatusCode;
 				}
 			}
-			else if (m_tx.m_bJason == false)
+			else if (m_tx.m_bJson == false)
 			{
 				bRet = false;
 				if (autoRollback)
