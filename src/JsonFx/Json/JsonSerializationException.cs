@@ -86,7 +86,7 @@ namespace JsonFx.Json
 			col = 1;
 			line = 1;
 
-			bool seenCR = false;
+			bool seenNewLine = false;
 			// The offset is clamped to the source length, and a negative Index leaves line and col
 			// at 1. Only '\n' counts as a line break; the character after it is column 1.
 			for (int i=System.Math.Min(this.index, source.Length); i>0; i--)
@@ -94,10 +94,10 @@ namespace JsonFx.Json
 				if (source[i-1] == '\n')
 				{
 					line++;
-					seenCR = true;
+					seenNewLine = true;
 				}
 
-				if (!seenCR)
+				if (!seenNewLine)
 				{
 					col++;
 				}
